@@ -1,0 +1,5 @@
+namespace FastEdiMistral;
+
+public partial class App : System.Windows.Application
+{
+}
