@@ -20,7 +20,7 @@ public sealed class PlatformEnrollmentClient
 {
     public const string DefaultPlatformUrl = "https://platform.example";
 
-    private static readonly HttpClient Http = new()
+    internal static readonly HttpClient Http = new()
     {
         Timeout = TimeSpan.FromSeconds(30),
     };
@@ -151,10 +151,34 @@ public sealed class PlatformEnrollmentClient
         return h == "localhost" || h == "127.0.0.1" || h == "::1";
     }
 
+    /// <summary>
+    /// Заявка към платформата с API ключа на tenant-а (X-Api-Key); Error е null при успех, иначе
+    /// текстът за потребителя ("HTTP 404: ...").
+    /// </summary>
+    internal static async Task<(HttpStatusCode Status, string Text, string? Error)> CallAsync(
+        AppSettings settings, HttpMethod method, string pathAndQuery, object? body, CancellationToken ct)
+    {
+        string baseUrl = (settings.PlatformBaseUrl ?? "").Trim().TrimEnd('/');
+        using var req = new HttpRequestMessage(method, baseUrl + pathAndQuery);
+        req.Headers.TryAddWithoutValidation("X-Api-Key", (settings.PlatformApiKey ?? "").Trim());
+        if (body != null)
+            req.Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+
+        using var resp = await Http.SendAsync(req, ct).ConfigureAwait(false);
+        string text = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+        return (resp.StatusCode, text, resp.IsSuccessStatusCode ? null : FormatErr(resp.StatusCode, text));
+    }
+
+    /// <summary>
+    /// Датите остават текст, както ги праща платформата (без DateParseHandling на Json.NET).
+    /// </summary>
+    internal static T? Parse<T>(string text) =>
+        JsonConvert.DeserializeObject<T>(text, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
+
     private static PlatformEnrollResult Fail(string error) =>
         new() { Ok = false, Error = error };
 
-    private static string FormatErr(HttpStatusCode status, string body)
+    internal static string FormatErr(HttpStatusCode status, string body)
     {
         try
         {
