@@ -178,7 +178,7 @@ public sealed class PlatformEnrollmentClient
     private static PlatformEnrollResult Fail(string error) =>
         new() { Ok = false, Error = error };
 
-    internal static string FormatErr(HttpStatusCode status, string body)
+    private static string FormatErr(HttpStatusCode status, string body)
     {
         try
         {
