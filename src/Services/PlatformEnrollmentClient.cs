@@ -148,7 +148,7 @@ public sealed class PlatformEnrollmentClient
     private static bool IsLocal(Uri uri)
     {
         string h = uri.Host;
-        return h == "localhost" || h == "127.0.0.1" || h == "::1";
+        return h == "localhost" || h == "127.0.0.1" || h == "[::1]";
     }
 
     /// <summary>
