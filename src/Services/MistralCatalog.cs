@@ -422,12 +422,13 @@ FROM BARCODE B
 JOIN MATERIAL M ON M.MATERIALCODE = B.STORAGEMATERIALCODE
                 AND M.LOCATIONID = B.LOCATIONID
                 AND M.STORAGEID = B.STORAGEID
-WHERE B.CODE = @bc AND B.LOCATIONID = @loc
+WHERE B.CODE = @bc AND B.LOCATIONID = @loc AND B.STORAGEID = @st AND M.ACTIVE = 1
 ORDER BY M.MATERIALCODE
 """;
         cmd.Parameters.AddWithValue("@pl", int.TryParse(_settings.PriceListId, out var pl) ? pl : 1);
         AddUtf8VarChar(cmd, "@bc", code, 64);
         cmd.Parameters.AddWithValue("@loc", _settings.LocationId);
+        cmd.Parameters.AddWithValue("@st", _settings.StorageId);
         await using var r = await cmd.ExecuteReaderAsync(ct).ConfigureAwait(false);
         if (!await r.ReadAsync(ct).ConfigureAwait(false)) return null;
         var price = Convert.ToDecimal(r.GetValue(6));
