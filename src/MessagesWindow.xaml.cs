@@ -140,9 +140,8 @@ public partial class MessagesWindow : Window
 
     private async void Send_Click(object sender, RoutedEventArgs e)
     {
-        // The looked-up key wins over the typed text; a combo selection is used only when the ID
-        // box is blank.
-        var targetKey = (_lookupTarget?.Key ?? TxtPeerId.Text).Trim();
+        // The typed ID is the target; a combo selection is used only when the ID box is blank.
+        var targetKey = TxtPeerId.Text.Trim();
         if (CmbPeers.SelectedItem is PeerRow row && string.IsNullOrWhiteSpace(TxtPeerId.Text))
             targetKey = row.Key;
 
