@@ -44,8 +44,9 @@ public sealed class MistralCatalog
             // Only use this fallback when no rows match the stand location.
             "SELECT ID, USERNAME FROM USERS ORDER BY 2"
         };
-        // Queries are tried in order until one returns rows; a failing query, e.g. on a missing
-        // column, is swallowed and the next is tried.
+        // Queries are tried in order until one returns rows; a query the schema rejects, e.g. on a
+        // missing column, is skipped and the next is tried. Cancellation and connection errors
+        // reach the caller.
         foreach (var sql in queries)
         {
             try
@@ -69,7 +70,7 @@ public sealed class MistralCatalog
                 if (list.Count > 0)
                     return list;
             }
-            catch
+            catch (FbException ex) when (ex.ErrorCode == 335544569) // Dynamic SQL Error
             {
                 // try next schema variant
             }
