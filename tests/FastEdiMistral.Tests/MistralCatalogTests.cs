@@ -23,7 +23,11 @@ public sealed class MistralCatalogTests : IDisposable
         _db.Execute("INSERT INTO PRICELIST (MATERIALCODE, LOCATIONID, PRICELISTID, PRICE) VALUES (100, 1, 1, 2.4)");
         _db.Execute("INSERT INTO PRICELIST (MATERIALCODE, LOCATIONID, PRICELISTID, PRICE) VALUES (100, 1, 2, 9.99)");
         _db.Execute("INSERT INTO UOM (ID, LOCATIONID, NAME) VALUES (1, 1, 'бр.')");
-        foreach (var (code, storage, barcode) in new[] { (100, 1, "3800000000123"), (200, 1, "0000000012345"), (200, 1, "12345678"), (300, 1, "111"), (400, 2, "222") })
+        foreach (var (code, storage, barcode) in new[]
+                 {
+                     (100, 1, "3800000000123"), (200, 1, "0000000012345"), (200, 1, "12345678"),
+                     (300, 1, "111"), (400, 2, "222"),
+                 })
             _db.Execute("INSERT INTO BARCODE (STORAGEMATERIALCODE, LOCATIONID, STORAGEID, CODE) VALUES (@p0, 1, @p1, @p2)", code, storage, barcode);
         _db.Execute("INSERT INTO CATEGORY (ID, LOCATIONID, NUM, NAME, CATEGORY, FULLNAME) VALUES (1, 1, 1, 'Храни', '1', 'Храни')");
         _db.Execute("INSERT INTO CATEGORY (ID, LOCATIONID, NUM, NAME, CATEGORY, FULLNAME) VALUES (2, 1, 2, 'Млечни', '1.2.', 'Храни / Млечни')");
