@@ -25,11 +25,11 @@ public sealed class MistralCatalog
     {
         await using var conn = Open();
         await conn.OpenAsync(ct).ConfigureAwait(false);
-        await using var listD = conn.CreateCommand();
+        await using var cmd = conn.CreateCommand();
         // Reading one row from RDB$DATABASE checks that the connection works and queries run; the
         // result is discarded.
-        listD.CommandText = "SELECT COUNT(*) FROM RDB$DATABASE";
-        await listD.ExecuteScalarAsync(ct).ConfigureAwait(false);
+        cmd.CommandText = "SELECT COUNT(*) FROM RDB$DATABASE";
+        await cmd.ExecuteScalarAsync(ct).ConfigureAwait(false);
     }
 
     public async Task<IReadOnlyList<NamedId>> ListUsersAsync(CancellationToken ct = default)
@@ -200,7 +200,7 @@ ORDER BY M.MATERIALCODE
         return list;
     }
 
-    public async Task<FastEdiMistral.Models.MaterialPickerCatalog> LoadPickerCatalogAsync(
+    public async Task<MaterialPickerCatalog> LoadPickerCatalogAsync(
         CancellationToken ct = default)
     {
         var cats = new List<CategoryRef>();
@@ -299,7 +299,7 @@ ORDER BY M.MATERIAL
             }
         }
 
-        return new FastEdiMistral.Models.MaterialPickerCatalog { Categories = cats, Materials = mats };
+        return new MaterialPickerCatalog { Categories = cats, Materials = mats };
     }
 
     public static string NormalizeCategoryPath(string? raw)
@@ -515,7 +515,7 @@ ORDER BY ID
         if (defaults.Count > 1)
             return (null,
                 $"Има {defaults.Count} фирми по подразбиране — трябва да е точно една. " +
-                $"Коригирайте DEFAULTCOMPANY в Mistral.");
+                "Коригирайте DEFAULTCOMPANY в Mistral.");
 
         var row = defaults[0];
         var eik = EikLicenseClient.NormalizeEik(row.eik);
