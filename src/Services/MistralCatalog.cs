@@ -23,7 +23,7 @@ public sealed class MistralCatalog
 
     public async Task TestConnectionAsync(CancellationToken ct = default)
     {
-        await using var conn = Open();
+        await using var conn = CreateConnection();
         await conn.OpenAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         // Reading one row from RDB$DATABASE checks that the connection works and queries run; the
@@ -35,7 +35,7 @@ public sealed class MistralCatalog
     public async Task<IReadOnlyList<NamedId>> ListUsersAsync(CancellationToken ct = default)
     {
         var list = new List<NamedId>();
-        await using var conn = Open();
+        await using var conn = CreateConnection();
         await conn.OpenAsync(ct).ConfigureAwait(false);
         var queries = new[]
         {
@@ -85,7 +85,7 @@ public sealed class MistralCatalog
     public async Task<IReadOnlyList<NamedId>> ListStoragesAsync(CancellationToken ct = default)
     {
         var list = new List<NamedId>();
-        await using var conn = Open();
+        await using var conn = CreateConnection();
         await conn.OpenAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = """
@@ -135,7 +135,7 @@ ORDER BY 1
         if (q.Length > 80) q = q[..80];
         // Clamping keeps FIRST between 1 and 500 even for zero or negative limits.
         limit = Math.Clamp(limit, 1, 500);
-        await using var conn = Open();
+        await using var conn = CreateConnection();
         await conn.OpenAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         var digits = new string(q.Where(char.IsDigit).ToArray());
@@ -205,7 +205,7 @@ ORDER BY M.MATERIALCODE
     {
         var cats = new List<CategoryRef>();
         var mats = new List<MaterialRef>();
-        await using var conn = Open();
+        await using var conn = CreateConnection();
         await conn.OpenAsync(ct).ConfigureAwait(false);
 
         await using (var cmd = conn.CreateCommand())
@@ -336,7 +336,7 @@ ORDER BY M.MATERIAL
     {
         // Zero or negative codes return null without a query.
         if (materialCode <= 0) return null;
-        await using var conn = Open();
+        await using var conn = CreateConnection();
         await conn.OpenAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = """
@@ -407,7 +407,7 @@ WHERE M.MATERIALCODE = @code AND M.LOCATIONID = @loc AND M.STORAGEID = @st AND M
 
     private async Task<MaterialRef?> FindByBarcodeExactAsync(string code, CancellationToken ct)
     {
-        await using var conn = Open();
+        await using var conn = CreateConnection();
         await conn.OpenAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = """
@@ -453,7 +453,7 @@ ORDER BY M.MATERIALCODE
         var digits = new string((eik ?? "").Where(char.IsDigit).ToArray());
         // Fewer than 9 digits returns null without touching the database.
         if (digits.Length < 9) return null;
-        await using var conn = Open();
+        await using var conn = CreateConnection();
         await conn.OpenAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = """
@@ -474,7 +474,7 @@ ORDER BY NUM
     public async Task<(MyCompanyRef? Company, string? Error)> GetDefaultCompanyAsync(
         CancellationToken ct = default)
     {
-        await using var conn = Open();
+        await using var conn = CreateConnection();
         await conn.OpenAsync(ct).ConfigureAwait(false);
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = """
@@ -541,6 +541,6 @@ ORDER BY ID
     /// <summary>
     /// Each call creates a new unopened connection, which the caller opens and disposes.
     /// </summary>
-    private FbConnection Open()
+    private FbConnection CreateConnection()
         => new(_settings.BuildConnectionString());
 }
