@@ -164,7 +164,7 @@ public partial class AboutWindow : Window
     {
         try
         {
-            Process.Start(new ProcessStartInfo("https://vendor.example/prilozheniya/fast-edi-godishen-abonament/")
+            Process.Start(new ProcessStartInfo(ProductBranding.SubscriptionProductUrl)
             {
                 UseShellExecute = true
             });
