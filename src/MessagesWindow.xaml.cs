@@ -274,13 +274,13 @@ public partial class MessagesWindow : Window
         {
             // "Админ" is used only for the subtitle; FromName keeps the raw value so the detail
             // header can use its own fallback.
-            var from = string.IsNullOrWhiteSpace(n.FromName) ? "Админ" : n.FromName!;
+            var from = string.IsNullOrWhiteSpace(n.FromName) ? "Админ" : n.FromName;
             // Received time is stored in UTC and shown in local time, e.g. "05.03.2025 14:07".
             var when = n.ReceivedAtUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm");
             return new NoticeVm
             {
                 Id = n.Id,
-                Title = string.IsNullOrWhiteSpace(n.Title) ? "(без заглавие)" : n.Title!,
+                Title = string.IsNullOrWhiteSpace(n.Title) ? "(без заглавие)" : n.Title,
                 Body = n.Body ?? "",
                 ExpiresAtUtc = n.ExpiresAtUtc,
                 FromName = n.FromName,

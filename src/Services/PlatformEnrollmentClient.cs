@@ -83,7 +83,7 @@ public sealed class PlatformEnrollmentClient
                 return Fail(FormatErr(resp.StatusCode, text));
 
             var o = JObject.Parse(string.IsNullOrWhiteSpace(text) ? "{}" : text);
-            string? apiKey = (o.Value<string>("apiKey") ?? o.Value<string>("ApiKey") ?? "").Trim();
+            string apiKey = (o.Value<string>("apiKey") ?? o.Value<string>("ApiKey") ?? "").Trim();
             if (apiKey.Length == 0)
                 return Fail("Платформата не върна apiKey.");
 
@@ -112,8 +112,8 @@ public sealed class PlatformEnrollmentClient
         AppSettings settings, string baseUrl, bool isLocal, CancellationToken ct)
     {
         if (!string.IsNullOrWhiteSpace(settings.PlatformEnrollKey)
-            && settings.PlatformEnrollKey!.Trim().Length >= 16)
-            return settings.PlatformEnrollKey!.Trim();
+            && settings.PlatformEnrollKey.Trim().Length >= 16)
+            return settings.PlatformEnrollKey.Trim();
 
         if (!isLocal && EmbeddedEnrollApiKey.Length >= 32)
             return EmbeddedEnrollApiKey;
@@ -128,7 +128,7 @@ public sealed class PlatformEnrollmentClient
                 if (bootResp.IsSuccessStatusCode)
                 {
                     var bo = JObject.Parse(string.IsNullOrWhiteSpace(b) ? "{}" : b);
-                    string? ak = (bo.Value<string>("adminApiKey") ?? bo.Value<string>("AdminApiKey") ?? "").Trim();
+                    string ak = (bo.Value<string>("adminApiKey") ?? bo.Value<string>("AdminApiKey") ?? "").Trim();
                     if (ak.Length >= 16)
                         return ak;
                 }

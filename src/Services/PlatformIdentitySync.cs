@@ -65,7 +65,7 @@ public static class PlatformIdentitySync
         if (installId.Length == 0)
             installId = (identity.storeInstallId ?? "").Trim();
 
-        string? boundEik = EikLicenseClient.NormalizeEik(
+        string boundEik = EikLicenseClient.NormalizeEik(
             !string.IsNullOrWhiteSpace(identity.storeEik) ? identity.storeEik : settings.PlatformEikBound);
 
         // Смяна на фирма (ЕИК) — нов клиентски акаунт
